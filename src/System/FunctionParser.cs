@@ -226,9 +226,9 @@ namespace System
         {
             if (UseVariableBuffer)
             {
-                // The same key can only be buffered once. Dictionary.Add throws if VAR stores a
-                // key that is already present, including one passed to the constructor.
-                variables.Add(key, value);
+                // The evaluated value replaces any entry under the key, including one passed to
+                // the constructor.
+                variables[key] = value;
             }
         }
 
@@ -334,9 +334,7 @@ namespace System
         /// <returns></returns>
         public static string Parse(string text, IDictionary<string, object> variables, bool useVariableBuffer)
         {
-            // The useVariableBuffer argument is not passed on, so UseVariableBuffer stays false
-            // for this parser.
-            var parser = new FunctionParser(variables);
+            var parser = new FunctionParser(variables) { UseVariableBuffer = useVariableBuffer };
             return parser.Parse(text);
         }
 
@@ -358,7 +356,7 @@ namespace System
         /// <returns></returns>
         public static string Parse(string text, GetValueDelegate getValueFunction, bool useVariableBuffer)
         {
-            var parser = new FunctionParser(getValueFunction);
+            var parser = new FunctionParser(getValueFunction) { UseVariableBuffer = useVariableBuffer };
             return parser.Parse(text);
         }
         #endregion
@@ -562,6 +560,16 @@ namespace System
                     {
                         return this.keys;
                     }
+                }
+
+                /// <summary>
+                /// Writes the Key elements only when the single key is not already written as the
+                /// Key attribute, so that WriteXml read back by Parse gives the same keys.
+                /// </summary>
+                /// <returns></returns>
+                public bool ShouldSerializeKeys()
+                {
+                    return this.Keys.Count != 1;
                 }
 
                 public object ValueObject
@@ -2043,6 +2051,19 @@ namespace System
                     // The first parameter counts as empty when its text is empty, and a null value
                     // is treated the same way.
                     this.Value = !string.IsNullOrEmpty(Parameters[0].StringValue) ? Parameters[0].Value : Parameters[1].Value;
+                    return true;
+                }
+
+                return false;
+            }
+
+            [ParserFunction]
+            public bool ISEMPTY()
+            {
+                if (Parameters.Length == 1)
+                {
+                    // A null value counts as empty, as in IFEMPTY.
+                    this.Value = string.IsNullOrEmpty(Parameters[0].StringValue);
                     return true;
                 }
 
