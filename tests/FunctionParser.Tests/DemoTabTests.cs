@@ -53,12 +53,23 @@ namespace FunctionParser.Tests
             var container = new XmlVariableContainer();
             container.AddColumns(ReadShipped("XmlTestData.xml"), "//Variables/Column", false);
 
-            var example = @"{XVALUE([XmlValue1], 'Rows/Row/Column[@Id=""FirstName""]/text()')}" + "\n" +
-                          @"{XVALUE([XmlValue1], '(Rows/Row/Column[@Id=""LastName""]/text())[2]')}" + "\n" +
-                          @"{XVALUE([XmlValue2], 'Rows/Row/Column[@Id=""FirstName""]/text()')}" + "\n" +
-                          @"{XVALUE([XmlValue2], '(Rows/Row/Column[@Id=""LastName""]/text())[2]')}";
+            var example = @"using [XmlValue1]:" + "\n\n" +
+                          @"parsing the expression XVALUE([XmlValue1], 'Rows/Row/Column[@Id=""FirstName""]/text()')" + "\n" +
+                          @"we get an array of strings (the first name entries): {XVALUE([XmlValue1], 'Rows/Row/Column[@Id=""FirstName""]/text()')}" + "\n\n" +
+                          @"parsing the expression XVALUE([XmlValue1], '(Rows/Row/Column[@Id=""LastName""]/text())[2]')" + "\n" +
+                          @"we get a single string value (the second last name entry): {XVALUE([XmlValue1], '(Rows/Row/Column[@Id=""LastName""]/text())[2]')}" + "\n\n" +
+                          @"using [XmlValue2]:" + "\n\n" +
+                          @"parsing the expression XVALUE([XmlValue2], 'Rows/Row/Column[@Id=""FirstName""]/text()')" + "\n" +
+                          @"we get an array of strings (the first name entries): {XVALUE([XmlValue2], 'Rows/Row/Column[@Id=""FirstName""]/text()')}" + "\n\n" +
+                          @"parsing the expression XVALUE([XmlValue2], '(Rows/Row/Column[@Id=""LastName""]/text())[2]')" + "\n" +
+                          @"we get a single string value (the second last name entry): {XVALUE([XmlValue2], '(Rows/Row/Column[@Id=""LastName""]/text())[2]')}";
 
-            Assert.Equal("{John,Jane,Peter}\nMiller\n{Anna,Max}\nWeber", System.FunctionParser.Parse(example, container.GetValue));
+            var lines = System.FunctionParser.Parse(example, container.GetValue).Split('\n');
+
+            Assert.Equal("we get an array of strings (the first name entries): {John,Jane,Peter}", lines[3]);
+            Assert.Equal("we get a single string value (the second last name entry): Miller", lines[6]);
+            Assert.Equal("we get an array of strings (the first name entries): {Anna,Max}", lines[11]);
+            Assert.Equal("we get a single string value (the second last name entry): Weber", lines[14]);
         }
 
         [Fact]
