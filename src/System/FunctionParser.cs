@@ -572,6 +572,7 @@ namespace System
                     return this.Keys.Count != 1;
                 }
 
+                [XmlIgnore]
                 public object ValueObject
                 {
                     get

@@ -48,6 +48,9 @@ namespace FunctionParser.Tests
                 Assert.Equal("12.50", prices["Book", "Paperback"]);
                 Assert.Null(prices["Hardcover"]);
             }
+
+            var variables = new Dictionary<string, object> { { "Prices", readBack }, { "Weight", 2 } };
+            Assert.Equal("3", System.FunctionParser.Parse("{LOOKUP([Prices], 'Shipping')}", variables));
         }
 
         [Fact]
