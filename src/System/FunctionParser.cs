@@ -829,10 +829,15 @@ namespace System
                 // Each "[name]" becomes "VAR(name)" before parsing, so "[Price]" resolves through
                 // the variable lookup. The replacement is textual and affects every occurrence of
                 // the same bracket text. Ranges are recorded as their closing bracket is seen, so
-                // inner brackets are rewritten before outer ones.
+                // inner brackets are rewritten before outer ones, and an outer range is found in
+                // the text with its inner brackets already rewritten.
+                var rewritten = new List<string>();
+
                 foreach (var squarBracketRange in stringRecognition.SquareBracketRanges)
                 {
-                    squarBracketExpression = squarBracketRange.Text;
+                    squarBracketExpression = "[" + rewritten.Aggregate(squarBracketRange.Text.Substring(1, squarBracketRange.Text.Length - 2),
+                        (t, r) => t.Replace(r, "VAR(" + r.Substring(1, r.Length - 2) + ")")) + "]";
+                    rewritten.Add(squarBracketExpression);
                     text = text.Replace(squarBracketExpression, "VAR(" + squarBracketExpression.Substring(1, squarBracketExpression.Length - 2) + ")");
                 }
 
