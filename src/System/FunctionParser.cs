@@ -1789,7 +1789,7 @@ namespace System
                         {
                             // When skipping, only null and empty-string items are dropped. Other
                             // values pass through even if their text is empty.
-                            if (skipNullOrEmpty && (value == null || !(value as string != string.Empty)))
+                            if (skipNullOrEmpty && (value == null || value as string == string.Empty))
                                 continue;
 
                             // Numbers are reparsed from their ToString text with the en-US
@@ -1863,14 +1863,12 @@ namespace System
             /// <returns></returns>
             private string GetXPath(string text)
             {
-                MatchEvaluator matchEvaluator = null;
-
                 if (!string.IsNullOrEmpty(text))
                 {
                     // "#name" tokens in an XPath are replaced by the value of that key. A string
                     // value is first run through the template parser. A missing or empty value
                     // leaves "#name" as written.
-                    return Regex.Replace(text, @"#(?<key>\w+)", matchEvaluator ?? ((m) =>
+                    return Regex.Replace(text, @"#(?<key>\w+)", (m) =>
                     {
                         var value = Parser.GetValue(m.Groups["key"].Value);
 
@@ -1883,7 +1881,7 @@ namespace System
                         {
                             return m.Value;
                         }
-                    }));
+                    });
                 }
 
                 return text;
