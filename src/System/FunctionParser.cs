@@ -835,8 +835,8 @@ namespace System
 
                 foreach (var squarBracketRange in stringRecognition.SquareBracketRanges)
                 {
-                    squarBracketExpression = "[" + rewritten.Aggregate(squarBracketRange.Text.Substring(1, squarBracketRange.Text.Length - 2),
-                        (t, r) => t.Replace(r, "VAR(" + r.Substring(1, r.Length - 2) + ")")) + "]";
+                    squarBracketExpression = OpeningSquarBracket + rewritten.Aggregate(squarBracketRange.Text.Substring(1, squarBracketRange.Text.Length - 2),
+                        (t, r) => t.Replace(r, "VAR(" + r.Substring(1, r.Length - 2) + ")")) + ClosingSquarBracket;
                     rewritten.Add(squarBracketExpression);
                     text = text.Replace(squarBracketExpression, "VAR(" + squarBracketExpression.Substring(1, squarBracketExpression.Length - 2) + ")");
                 }
